@@ -66,9 +66,10 @@ namespace HotstartFileGenerator
             {
                 List<string> errInfo = new List<string>();
                 //Read pfs file
-                if (!_ReadPfs(_pfsFilePath, errInfo))
+                bool isRead = _ReadPfs(_pfsFilePath, errInfo);
+                _msgLog.AddRange(errInfo);
+                if (!isRead)
                 {
-                    _msgLog.AddRange(errInfo);
                     b = false;
                 }
                 else
@@ -554,7 +555,7 @@ namespace HotstartFileGenerator
                 // 10,000,000 ticks make one second, so this checks whether hot-start minus one
                 // output time step (Time_Step seconds) is still strictly after the source start.
                 // For example, a 30 s step subtracts 300,000,000 ticks.
-                if (_hotstartDatetime.Ticks - _timestep * 10000000 > inputTimeAxis.StartDateTime.Ticks)
+                if (_hotstartDatetime.Ticks - (long)(_timestep * 10000000) > inputTimeAxis.StartDateTime.Ticks)
                 {
                     preDatetimeHotstartOld = _hotstartDatetime.Subtract(new TimeSpan((long)(10000000 * _timestep)));
                     oldIsAtTimestep = _CalculateHotstartTimestepIndex(inputTimeAxis.StartDateTime, preDatetimeHotstartOld, inputTimeAxis.TimeStep, out oldHotstartTimestepIndex);
