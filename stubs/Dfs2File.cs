@@ -8,7 +8,6 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using DHI.Generic.MikeZero;
 
 namespace DHI.Generic.MikeZero.DFS
 {
