@@ -376,7 +376,7 @@ namespace HotstartFileGenerator
                 #endregion
 
                 #region Init common variables
-                IDfs2File originDfs2 = DfsFileFactory.Dfs2FileOpen(inputFilePath);
+                using IDfs2File originDfs2 = DfsFileFactory.Dfs2FileOpen(inputFilePath);
                 DfsFactory fact = new DfsFactory();
 
                 Dfs2Builder dfs2Builder = Dfs2Builder.Create(@"File Title", @"Grid editor", 1);
@@ -487,7 +487,7 @@ namespace HotstartFileGenerator
                 dfs2Builder.CreateFile(outputFile);
                 #endregion
 
-                Dfs2File outputFullfile = dfs2Builder.GetFile();
+                using Dfs2File outputFullfile = dfs2Builder.GetFile();
 
                 #region Calculate Data
                 IDfsAxisEqD2 spatialAxis = originDfs2.SpatialAxis as IDfsAxisEqD2;
@@ -619,8 +619,8 @@ namespace HotstartFileGenerator
                     outputFullfile.WriteItemTimeStep(8, 0, 0, minDepthData.Data);
                 }
                 #endregion
-                // Closed only on success. Early returns and exceptions leave the files as they
-                // are.
+                // Closed here on success. The using declarations close them on early returns and
+                // exceptions too.
                 originDfs2.Close();
                 outputFullfile.Close();
                 success = true;

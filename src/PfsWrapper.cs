@@ -64,7 +64,7 @@ namespace HotstartFileGenerator
             else if (type == typeof(int) || type.IsEnum)
                 value = PFSDllWrapper.pfsGetInt(pfsParam);
             else if (type == typeof(uint))
-                value = Convert.ToUInt32(PFSDllWrapper.pfsGetInt(pfsParam));
+                value = unchecked((uint)PFSDllWrapper.pfsGetInt(pfsParam));
             else if (type == typeof(float))
                 value = PFSDllWrapper.pfsGetFloat(pfsParam);
             else if (type == typeof(double))
@@ -161,8 +161,10 @@ namespace HotstartFileGenerator
             {
                 if (param is bool)
                     PFSDllWrapper.pfsAddClobBool(pfsRoot, (bool)param);
-                else if (param is int || param is uint)
+                else if (param is int)
                     PFSDllWrapper.pfsAddClobInt(pfsRoot, (int)param);
+                else if (param is uint)
+                    PFSDllWrapper.pfsAddClobInt(pfsRoot, unchecked((int)(uint)param));
                 else if (param is float)
                     PFSDllWrapper.pfsAddClobFloat(pfsRoot, (float)param);
                 else if (param is double)

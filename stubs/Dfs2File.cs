@@ -169,7 +169,7 @@ namespace DHI.Generic.MikeZero.DFS
 
 namespace DHI.Generic.MikeZero.DFS.dfs123
 {
-    public interface IDfs123File
+    public interface IDfs123File : IDisposable
     {
         DfsFileInfo FileInfo { get; }
         IEnumerable<IDfsSimpleDynamicItemInfo> ItemInfo { get; }
@@ -206,6 +206,7 @@ namespace DHI.Generic.MikeZero.DFS.dfs123
         /// </summary>
         private readonly string _filePath;
         private int _staticItemsRead;
+        private bool _closed;
 
         internal Dfs2File(Dfs2Document document, string filePath)
         {
@@ -256,6 +257,18 @@ namespace DHI.Generic.MikeZero.DFS.dfs123
             if (_filePath != null)
             {
                 File.WriteAllText(_filePath, JsonSerializer.Serialize(_document, JsonOptions));
+            }
+            _closed = true;
+        }
+
+        /// <summary>
+        /// Closes the file unless Close already has.
+        /// </summary>
+        public void Dispose()
+        {
+            if (!_closed)
+            {
+                Close();
             }
         }
     }

@@ -6,6 +6,7 @@ using System.Text;
 using DHI.Generic.MikeZero;
 using DHI.Generic.MikeZero.DFS;
 using DHI.Generic.MikeZero.DFS.dfs123;
+using DHI.PFS;
 using Xunit;
 
 namespace HotstartFileGenerator.Tests
@@ -196,6 +197,20 @@ namespace HotstartFileGenerator.Tests
             _AssertGrid(c => _Bathymetry(c) * 0.3048, _ReadItem(output, 2));
             _AssertGrid(c => (_Depth(c, 1) + _Bathymetry(c)) * 0.3048, _ReadItem(output, 3));
             _AssertGrid(c => _PFlux(c, 1) * 0.3048 * 0.3048, _ReadItem(output, 4));
+        }
+
+        [Fact]
+        public void PfsWriteClob_KeepsUnsignedValues()
+        {
+            string path = Path.Combine(_folder, "clob.pfs");
+            File.WriteAllText(path, "");
+            IntPtr root = PFSDllWrapper.pfsLoadFile(path, true);
+
+            PFSWrapper.PfsWriteClob(root, "Values", 7, uint.MaxValue);
+
+            IntPtr clob = PFSWrapper.PfsGetParam(root, "Values", 1, 1);
+            Assert.Equal(7, PFSWrapper.PfsReadClob<int>(clob));
+            Assert.Equal(uint.MaxValue, PFSWrapper.PfsReadClob<uint>(clob));
         }
     }
 }
