@@ -240,7 +240,7 @@ namespace HotstartFileGenerator
         {
             // Defaults give 1900-01-01 00:00:00 for any missing component. Out-of-range values
             // make the DateTime constructor throw.
-            int year = 1900, month_0 = 1, day = 1;
+            int year = 1900, month = 1, day = 1;
             int hour = 0, min = 0, sec = 0;
             IntPtr subHandleDateYear, subHandleDateMonth, subHandleDateDay;
             IntPtr subHandleTimeHour, subHandleTimeMin, subHandleTimeSec;
@@ -254,7 +254,7 @@ namespace HotstartFileGenerator
                 subHandleDateMonth = PFSWrapper.PfsGetParam(pfsFile, keyNameDate, 1, 2);
                 if (subHandleDateMonth != IntPtr.Zero)
                 {
-                    month_0 = PFSWrapper.PfsReadParam(subHandleDateMonth, 1);
+                    month = PFSWrapper.PfsReadParam(subHandleDateMonth, 1);
                 }
 
                 subHandleDateDay = PFSWrapper.PfsGetParam(pfsFile, keyNameDate, 1, 3);
@@ -281,7 +281,7 @@ namespace HotstartFileGenerator
                 }
             }
 
-            DateTime dt = new DateTime(year, month_0, day, hour, min, sec);
+            DateTime dt = new DateTime(year, month, day, hour, min, sec);
             return dt;
         }
 
@@ -298,11 +298,11 @@ namespace HotstartFileGenerator
             // isError is set only when the key is missing. The default value is then returned.
             T res = deaultValue;
             isError = false;
-            IntPtr subHandleTimeStep = PFSWrapper.PfsGetParam(section, keyWord, 1, 1);
+            IntPtr subHandleParam = PFSWrapper.PfsGetParam(section, keyWord, 1, 1);
 
-            if (subHandleTimeStep != IntPtr.Zero)
+            if (subHandleParam != IntPtr.Zero)
             {
-                res = PFSWrapper.PfsReadParam(subHandleTimeStep, deaultValue);
+                res = PFSWrapper.PfsReadParam(subHandleParam, deaultValue);
             }
             else
             {
