@@ -281,8 +281,7 @@ namespace HotstartFileGenerator
                 }
             }
 
-            DateTime dt = new DateTime(year, month, day, hour, min, sec);
-            return dt;
+            return new DateTime(year, month, day, hour, min, sec);
         }
 
         /// <summary>
@@ -324,7 +323,7 @@ namespace HotstartFileGenerator
         }
         private bool _ConvertDataFromFileUnitToSI(IDfs2File fileSrc, int srcItemNo, eumItem toItemKey, float[] datas, float deleteValue)
         {
-            IDfsSimpleDynamicItemInfo itemInfoSrc = (fileSrc as IDfs123File).ItemInfo.First(x => x.ItemNumber == srcItemNo);
+            IDfsSimpleDynamicItemInfo itemInfoSrc = fileSrc.ItemInfo.First(x => x.ItemNumber == srcItemNo);
             int unitSeq = -1;
             string quantity = null;
             EUMWrapper.eumGetItemUnitSeq((int)toItemKey, 1, out unitSeq, out quantity);
@@ -403,7 +402,7 @@ namespace HotstartFileGenerator
 
                 #region Read bathymetry
                 // The first static item must be bathymetry. Any other item aborts this area.
-                IDfsStaticItem bathItem = ((DHI.Generic.MikeZero.DFS.IDfsFileStaticIO)originDfs2).ReadStaticItemNext();
+                IDfsStaticItem bathItem = ((IDfsFileStaticIO)originDfs2).ReadStaticItemNext();
                 if (bathItem.Quantity.Item != eumItem.eumIBathymetry)
                 {
                     _msgLog.Add("Static item is not bathymetry");
@@ -434,8 +433,7 @@ namespace HotstartFileGenerator
                 if (inputTimeAxis.StartDateTime > _hotstartDatetime ||
                    inputTimeAxis.EndDateTime() < _hotstartDatetime)
                 {
-                    string s = string.Format("The date time of dfs file {0} does not covert the hot-start date time.", inputFilePath);
-                    _msgLog.Add(s);
+                    _msgLog.Add(string.Format("The date time of dfs file {0} does not covert the hot-start date time.", inputFilePath));
                     return false;
                 }
 
@@ -779,7 +777,7 @@ namespace HotstartFileGenerator
                         valInter = (byte)((dtInter - dt1).TotalSeconds * ((byte)val2 - (byte)val1) / (dt2 - dt1).TotalSeconds) + (byte)val1;
                         break;
                     case DfsSimpleType.Double:
-                        valInter = (double)((dtInter - dt1).TotalSeconds * ((double)val2 - (double)val1) / (dt2 - dt1).TotalSeconds) + (double)val1;
+                        valInter = (dtInter - dt1).TotalSeconds * ((double)val2 - (double)val1) / (dt2 - dt1).TotalSeconds + (double)val1;
                         break;
                     case DfsSimpleType.Float:
                         // Linear interpolation in time: v1 + (t - t1) * (v2 - v1) / (t2 - t1). For
