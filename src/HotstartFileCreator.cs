@@ -553,9 +553,9 @@ namespace HotstartFileGenerator
                 // 10,000,000 ticks make one second, so this checks whether hot-start minus one
                 // output time step (Time_Step seconds) is still strictly after the source start.
                 // For example, a 30 s step subtracts 300,000,000 ticks.
-                if (_hotstartDatetime.Ticks - (long)(_timestep * 10000000) > inputTimeAxis.StartDateTime.Ticks)
+                if (_hotstartDatetime.Ticks - (long)(_timestep * TimeSpan.TicksPerSecond) > inputTimeAxis.StartDateTime.Ticks)
                 {
-                    preDatetimeHotstartOld = _hotstartDatetime.Subtract(new TimeSpan((long)(10000000 * _timestep)));
+                    preDatetimeHotstartOld = _hotstartDatetime.Subtract(new TimeSpan((long)(TimeSpan.TicksPerSecond * _timestep)));
                     oldIsAtTimestep = _CalculateHotstartTimestepIndex(inputTimeAxis.StartDateTime, preDatetimeHotstartOld, inputTimeAxis.TimeStep, out oldHotstartTimestepIndex);
                 }
                 // The "old" fluxes describe the state one output step before hot-start and use the
